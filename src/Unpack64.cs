@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.Diagnostics;
@@ -16,6 +17,14 @@ namespace Program
         /// </summary>
         [DllImport(@"..\components\Interface.2", EntryPoint = "eE09CAABCBA73BA09", CallingConvention = CallingConvention.Cdecl)]
         private static extern IntPtr CheckPrerequisite();
+
+        // Mono binds a DllImport when the calling method is compiled, so Main reaches the import
+        // through this method, which is compiled only when install calls it.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static IntPtr CallCheckPrerequisite()
+        {
+            return CheckPrerequisite();
+        }
 
         /// <summary>
         /// Exit codes are 0 for success or no arguments, 1 for an install failure, 2 for a
@@ -92,7 +101,7 @@ namespace Program
                                 {
                                     // Only the call's success matters; its return value is
                                     // ignored.
-                                    CheckPrerequisite();
+                                    CallCheckPrerequisite();
                                 }
                                 catch (Exception e)
                                 {
@@ -104,7 +113,8 @@ namespace Program
                             Process p;
                             // CursorNodeExt runs its own install step, and this process waits for
                             // its exit code.
-                            p = Process.Start(new ProcessStartInfo(@"..\CursorNodeExt.exe", "install") { UseShellExecute = false });
+                            // The full path lets Mono, which maps no backslash here, find it too.
+                            p = Process.Start(new ProcessStartInfo(Path.GetFullPath(@"..\CursorNodeExt.exe"), "install") { UseShellExecute = false });
                             p.WaitForExit();
                             if (p.ExitCode != 0)
                             {
