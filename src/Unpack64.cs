@@ -114,12 +114,14 @@ namespace Program
                             // CursorNodeExt runs its own install step, and this process waits for
                             // its exit code.
                             // The full path lets Mono, which maps no backslash here, find it too.
-                            p = Process.Start(new ProcessStartInfo(Path.GetFullPath(@"..\CursorNodeExt.exe"), "install") { UseShellExecute = false });
-                            p.WaitForExit();
-                            if (p.ExitCode != 0)
+                            using (p = Process.Start(new ProcessStartInfo(Path.GetFullPath(@"..\CursorNodeExt.exe"), "install") { UseShellExecute = false }))
                             {
-                                System.Windows.Forms.MessageBox.Show("A prerequisite standard OS function is missing. Please ensure your " + Environment.NewLine + "Windows is fully updated and try again. If the problem persists, " + Environment.NewLine + "please contact support for help." + Environment.NewLine + Environment.NewLine + "Error: 4/" + p.ExitCode);
-                                return 4;
+                                p.WaitForExit();
+                                if (p.ExitCode != 0)
+                                {
+                                    System.Windows.Forms.MessageBox.Show("A prerequisite standard OS function is missing. Please ensure your " + Environment.NewLine + "Windows is fully updated and try again. If the problem persists, " + Environment.NewLine + "please contact support for help." + Environment.NewLine + Environment.NewLine + "Error: 4/" + p.ExitCode);
+                                    return 4;
+                                }
                             }
                             // Renamed-aside files that were still held open can't be deleted yet
                             // and stay behind.
