@@ -189,8 +189,8 @@ namespace Program
             for (front = 0, back = data.Length - 128; front < 128; front++, back++)
             {
                 swap = data[front];
-                data[front] = (byte)(data[back] ^ (byte)245);
-                data[back] = (byte)(swap ^ (byte)245);
+                data[front] = (byte)(data[back] ^ 245);
+                data[back] = (byte)(swap ^ 245);
             }
 
             if (targetPath == null)
