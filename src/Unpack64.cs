@@ -110,11 +110,10 @@ namespace Program
                                 }
                             }
 
-                            Process p;
                             // CursorNodeExt runs its own install step, and this process waits for
                             // its exit code.
                             // The full path lets Mono, which maps no backslash here, find it too.
-                            using (p = Process.Start(new ProcessStartInfo(Path.GetFullPath(@"..\CursorNodeExt.exe"), "install") { UseShellExecute = false }))
+                            using (Process p = Process.Start(new ProcessStartInfo(Path.GetFullPath(@"..\CursorNodeExt.exe"), "install") { UseShellExecute = false }))
                             {
                                 p.WaitForExit();
                                 if (p.ExitCode != 0)
