@@ -104,7 +104,7 @@ namespace Program
                                 }
                                 catch (Exception e)
                                 {
-                                    System.Windows.Forms.MessageBox.Show("A prerequisite standard OS function is missing. Please ensure your " + Environment.NewLine + "Windows is fully updated and try again. If the problem persists, " + Environment.NewLine + "please contact support for help." + Environment.NewLine + Environment.NewLine + "Error: 3/" + e.Message);
+                                    MessageBox.Show("A prerequisite standard OS function is missing. Please ensure your " + Environment.NewLine + "Windows is fully updated and try again. If the problem persists, " + Environment.NewLine + "please contact support for help." + Environment.NewLine + Environment.NewLine + "Error: 3/" + e.Message);
                                     return 3;
                                 }
                             }
@@ -117,7 +117,7 @@ namespace Program
                                 p.WaitForExit();
                                 if (p.ExitCode != 0)
                                 {
-                                    System.Windows.Forms.MessageBox.Show("A prerequisite standard OS function is missing. Please ensure your " + Environment.NewLine + "Windows is fully updated and try again. If the problem persists, " + Environment.NewLine + "please contact support for help." + Environment.NewLine + Environment.NewLine + "Error: 4/" + p.ExitCode);
+                                    MessageBox.Show("A prerequisite standard OS function is missing. Please ensure your " + Environment.NewLine + "Windows is fully updated and try again. If the problem persists, " + Environment.NewLine + "please contact support for help." + Environment.NewLine + Environment.NewLine + "Error: 4/" + p.ExitCode);
                                     return 4;
                                 }
                             }
@@ -143,7 +143,7 @@ namespace Program
                         }
                         catch (Exception e)
                         {
-                            System.Windows.Forms.MessageBox.Show("Post-install configuration FAILED! Please try reinstall after restarting Windows. If it still doesn't work then use these steps:" + Environment.NewLine + Environment.NewLine  + "1. Restart Windows" + Environment.NewLine + "2. Uninstall the existing CursorNode installation" + Environment.NewLine + "3. If exists, delete the program directory, typically at:" + Environment.NewLine + "    C:\\Program Files (x86)\\Cursor Node" + Environment.NewLine + "4. Reinstall" + Environment.NewLine + Environment.NewLine + "Error that caused the failure was: " + e.Message, "Cursor Node");
+                            MessageBox.Show("Post-install configuration FAILED! Please try reinstall after restarting Windows. If it still doesn't work then use these steps:" + Environment.NewLine + Environment.NewLine  + "1. Restart Windows" + Environment.NewLine + "2. Uninstall the existing CursorNode installation" + Environment.NewLine + "3. If exists, delete the program directory, typically at:" + Environment.NewLine + "    C:\\Program Files (x86)\\Cursor Node" + Environment.NewLine + "4. Reinstall" + Environment.NewLine + Environment.NewLine + "Error that caused the failure was: " + e.Message, "Cursor Node");
                             return 1;
                         }
                         break;
